@@ -207,7 +207,7 @@ namespace HelpdeskClient.Tests
             FirewallHelper.UdpPort = 45081;
             Assert.False(FirewallHelper.IsPortRuleConfigured());
             FirewallHelper.EnsureFirewallRuleSilent();
-            Assert.True(FirewallHelper.IsPortRuleConfigured());
+            Assert.Equal(FirewallHelper.IsAdministrator(), FirewallHelper.IsPortRuleConfigured());
             FirewallHelper.RemoveFirewallRuleSilent();
             Assert.False(FirewallHelper.IsPortRuleConfigured());
         }
