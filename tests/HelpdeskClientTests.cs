@@ -25,14 +25,20 @@ namespace HelpdeskClient.Tests
 
         public ServerFixture()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = FreePort();
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "HelpdeskServer.exe");
             _server = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" {port} 4.1 36 \"{exe}\"") { UseShellExecute = false, RedirectStandardOutput = true });
             _server.StandardOutput.ReadLine();
             BaseUrl = $"http://127.0.0.1:{port}";
+        }
+
+        public static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         public void Dispose()
@@ -166,11 +172,7 @@ namespace HelpdeskClient.Tests
         [Fact]
         public async Task UnreachableServerShowsRedStatus()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            string closedUrl = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
-            probe.Stop();
-            using (var core = new HelpdeskCore(NewDir(), closedUrl, 0))
+            using (var core = new HelpdeskCore(NewDir(), $"http://127.0.0.1:{ServerFixture.FreePort()}", 0))
             {
                 string status = null;
                 core.StatusChanged += (text, color) => status = $"{text} {color}";
